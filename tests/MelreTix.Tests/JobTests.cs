@@ -72,11 +72,13 @@ namespace MelreTix.Tests
             /// <summary>Waits for the update check to end; returns the status line.</summary>
             public string Finished()
             {
-                for (int i = 0; i < 300 && !Status().StartsWith("Tudo pronto") && !Status().StartsWith("Não foi possível"); i++)
+                string status = Status();
+                for (int i = 0; i < 300 && !status.StartsWith("Tudo pronto") && !status.StartsWith("Não foi possível"); i++)
                 {
                     Thread.Sleep(100);
+                    status = Status();
                 }
-                return Status();
+                return status;
             }
 
             public void Click(string button)

@@ -28,9 +28,10 @@ namespace MelreTix.Tests
                 Root = Path.GetDirectoryName(Root.TrimEnd(Path.DirectorySeparatorChar));
             }
             Served = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            foreach (string file in Directory.GetFiles(Path.Combine(Root, "stubs", "client"), "*", SearchOption.AllDirectories))
+            string sample = Path.Combine(Root, "stubs", "client");
+            foreach (string file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
             {
-                string copy = Served + file.Substring(Path.Combine(Root, "stubs", "client").Length);
+                string copy = Served + file.Substring(sample.Length);
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
