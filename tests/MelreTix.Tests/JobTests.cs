@@ -24,15 +24,25 @@ namespace MelreTix.Tests
             // no client installed yet
             foreach (string file in Directory.GetFiles(server.Served, "*", SearchOption.AllDirectories))
             {
-                File.Delete(Installed(file.Substring(server.Served.Length + 1)));
+                File.Delete(Installed(file));
             }
             File.Delete(Installed(".launcher-checksums"));
             File.Delete(Installed("client-started.log"));
         }
 
-        private string Installed(string relative)
+        /// <summary>Where the launcher puts a file: relative, or the served copy's path.</summary>
+        private string Installed(string file)
         {
-            return Path.Combine(launcherDir, relative);
+            return Path.Combine(launcherDir, file.StartsWith(server.Served) ? file.Substring(server.Served.Length + 1) : file);
+        }
+
+        /// <summary>Polls every 100 ms until done or the seconds run out.</summary>
+        private static void WaitFor(Func<bool> done, int seconds)
+        {
+            for (int i = 0; i < seconds * 10 && !done(); i++)
+            {
+                Thread.Sleep(100);
+            }
         }
 
         /// <summary>The window on its own message loop, as Application.Run shows it.</summary>
@@ -73,11 +83,7 @@ namespace MelreTix.Tests
             public string Finished()
             {
                 string status = Status();
-                for (int i = 0; i < 300 && !status.StartsWith("Tudo pronto") && !status.StartsWith("Não foi possível"); i++)
-                {
-                    Thread.Sleep(100);
-                    status = Status();
-                }
+                WaitFor(() => (status = Status()).StartsWith("Tudo pronto") || status.StartsWith("Não foi possível"), 30);
                 return status;
             }
 
@@ -127,7 +133,7 @@ namespace MelreTix.Tests
             }
             foreach (string file in Directory.GetFiles(server.Served, "*", SearchOption.AllDirectories))
             {
-                Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Installed(file.Substring(server.Served.Length + 1))));
+                Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Installed(file)));
             }
             Assert.Contains("4 arquivos no servidor, 4 para baixar", Log());
         }
@@ -168,10 +174,7 @@ namespace MelreTix.Tests
 
                     Directory.Move(hidden, server.Served);
                     launcher.Click("retryButton");
-                    for (int i = 0; i < 100 && launcher.Status().StartsWith("Não"); i++)
-                    {
-                        Thread.Sleep(100);
-                    }
+                    WaitFor(() => !launcher.Status().StartsWith("Não"), 10);
                     Assert.Equal("Tudo pronto!", launcher.Finished());
                     Assert.False(launcher.Read("retryButton", c => c.Visible));
                 }
@@ -212,10 +215,7 @@ namespace MelreTix.Tests
                 launcher.Finished();
                 var links = (Dictionary<string, string>)typeof(MainForm)
                     .GetField("links", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(launcher.Form);
-                for (int i = 0; i < 100 && links["news"] != "https://nordezo.example/noticias"; i++)
-                {
-                    Thread.Sleep(100);
-                }
+                WaitFor(() => links["news"] == "https://nordezo.example/noticias", 10);
                 lock (links)
                 {
                     Assert.Equal("https://nordezo.example/inicio", links["site"]);
@@ -238,10 +238,7 @@ namespace MelreTix.Tests
                 Assert.True(launcher.Closed(10000), "the launcher stayed open");
             }
             string started = Installed("client-started.log");
-            for (int i = 0; i < 100 && !File.Exists(started); i++)
-            {
-                Thread.Sleep(100);
-            }
+            WaitFor(() => File.Exists(started), 10);
             Assert.Equal("argumentos: --launcher | pasta: " + launcherDir.TrimEnd(Path.DirectorySeparatorChar),
                          File.ReadAllText(started).Trim());
         }
@@ -259,10 +256,7 @@ namespace MelreTix.Tests
             {
                 string client = Path.Combine(home, "EvneFen", "otclient_gl_x64.exe");
                 string log = Path.Combine(home, "launcher.log");
-                for (int i = 0; i < 300 && !(File.Exists(log) && File.ReadAllText(log).Contains("Tudo pronto!")); i++)
-                {
-                    Thread.Sleep(100);
-                }
+                WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("Tudo pronto!"), 30);
                 launcher.Kill();
                 Assert.True(File.Exists(client));
                 Assert.False(File.Exists(Path.Combine(home, "otclient_gl_x64.exe")));
