@@ -483,13 +483,13 @@ namespace MelreTix
                 }
                 foreach (KeyValuePair<string, object> entry in files)
                 {
-                    expected[entry.Key] = Convert.ToString(entry.Value);
+                    expected["/" + entry.Key.TrimStart('/')] = Convert.ToString(entry.Value);
                 }
                 // the client binary is listed separately from the other files
                 var binary = manifest.ContainsKey("binary") ? manifest["binary"] as Dictionary<string, object> : null;
                 if (binary != null && binary.ContainsKey("file") && binary.ContainsKey("checksum"))
                 {
-                    expected[Convert.ToString(binary["file"])] = Convert.ToString(binary["checksum"]);
+                    expected["/" + Convert.ToString(binary["file"]).TrimStart('/')] = Convert.ToString(binary["checksum"]);
                 }
                 string baseUrl = Convert.ToString(manifest["url"]).TrimEnd('/');
 
@@ -658,9 +658,10 @@ namespace MelreTix
                     int n = Interlocked.Increment(ref done);
                     double elapsed = Math.Max(0.5, watch.Elapsed.TotalSeconds);
                     SetProgress((double)n / files.Count);
+                    double megabytes = Interlocked.Read(ref bytes) / 1048576.0;
                     SetStatus(verb + "... " + n + " / " + files.Count,
                               string.Format("{0:0.0} MB  ({1:0.0} MB/s)  {2}",
-                                            bytes / 1048576.0, bytes / 1048576.0 / elapsed, relative));
+                                            megabytes, megabytes / elapsed, relative));
                 }
             };
 
@@ -765,6 +766,11 @@ namespace MelreTix
 
         private static void OpenUrl(string url)
         {
+            // web links only: the shell would run a local file or any other scheme's handler
+            if (!url.StartsWith("http://") && !url.StartsWith("https://"))
+            {
+                return;
+            }
             try
             {
                 Process.Start(url);

@@ -35,8 +35,8 @@ def manifest(folder, host):
         for name in names:
             path = os.path.join(root, name)
             key = "/" + os.path.relpath(path, folder).replace(os.sep, "/")
-            if key == BINARY:
-                binary = {"file": key, "checksum": crc32(path)}
+            if key == BINARY:   # named as a file, without the leading "/"
+                binary = {"file": key[1:], "checksum": crc32(path)}
             else:
                 files[key] = crc32(path)
     answer = {"url": "http://%s/files" % host, "files": files}

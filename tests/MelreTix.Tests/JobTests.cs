@@ -228,6 +228,31 @@ namespace MelreTix.Tests
         }
 
         [Fact]
+        public void NewsPaneLinksOpenOutsideThePaneAndOnlyOnTheWeb()
+        {
+            string program = Installed("programa-local.sh");
+            string started = Installed("programa-local.log");
+            File.Delete(started);
+            File.WriteAllText(program, "#!/bin/sh\necho iniciado > \"" + started + "\"\n");
+            Process.Start("chmod", "+x \"" + program + "\"").WaitForExit();
+            using (var launcher = new Launcher())
+            {
+                launcher.Finished();
+                foreach (string link in new[] { "https://nordezo.example/wiki", program })
+                {
+                    var click = new WebBrowserNavigatingEventArgs(new Uri(link), "");
+                    launcher.Read("newsBrowser", c => typeof(WebBrowser)
+                        .GetMethod("OnNavigating", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { click }));
+                    Assert.True(click.Cancel, "the pane followed " + link);
+                }
+            }
+            // Mono's shell runs a plain path, as Windows' runs a file: link
+            typeof(MainForm).GetMethod("OpenUrl", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { program });
+            WaitFor(() => File.Exists(started), 3);
+            Assert.False(File.Exists(started), "a local program was started from a news link");
+        }
+
+        [Fact]
         public void PlayStartsTheClientAndCloses()
         {
             Install();
