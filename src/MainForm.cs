@@ -67,7 +67,7 @@ namespace MelreTix
             ForeColor = Color.Gainsboro;
             try
             {
-                System.IO.Stream bgStream = typeof(MainForm).Assembly
+                Stream bgStream = typeof(MainForm).Assembly
                     .GetManifestResourceStream("launcher_bg.jpg");
                 if (bgStream != null)
                 {
