@@ -255,7 +255,6 @@ namespace MelreTix.Tests
         [Fact]
         public void PlayStartsTheClientAndCloses()
         {
-            Install();
             using (var launcher = new Launcher())
             {
                 Assert.Equal("Tudo pronto!", launcher.Finished());
