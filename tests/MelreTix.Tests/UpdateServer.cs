@@ -15,20 +15,20 @@ namespace MelreTix.Tests
     /// </summary>
     public sealed class UpdateServer : IDisposable
     {
-        public readonly string Root;
         public readonly string Served;
         public readonly string Url;
         private readonly Process process;
 
         public UpdateServer()
         {
-            Root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(Root, "stubs", "update_server.py")))
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "stubs", "update_server.py")))
             {
-                Root = Path.GetDirectoryName(Root.TrimEnd(Path.DirectorySeparatorChar));
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             }
+            string stubs = Path.Combine(root, "stubs");
             Served = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            string sample = Path.Combine(Root, "stubs", "client");
+            string sample = Path.Combine(stubs, "client");
             foreach (string file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
             {
                 string copy = Served + file.Substring(sample.Length);
@@ -40,8 +40,8 @@ namespace MelreTix.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             process = Process.Start(new ProcessStartInfo("python3",
-                string.Format("\"{0}\" {1} \"{2}\" \"{3}\"", Path.Combine(Root, "stubs", "update_server.py"), port,
-                              Served, Path.Combine(Root, "stubs", "news.json")))
+                string.Format("\"{0}\" {1} \"{2}\" \"{3}\"", Path.Combine(stubs, "update_server.py"), port,
+                              Served, Path.Combine(stubs, "news.json")))
             {
                 UseShellExecute = false, RedirectStandardOutput = true
             });
